@@ -88,6 +88,7 @@ namespace DorbeVex.Integration.Scheduler
         internal static Trigger Read(string text)
         {
             var values = text.Split(';');
+            var beginDate = new DateTime(long.Parse(values[1]));
             var hour = short.Parse(values[2]);
             var minute = short.Parse(values[3]);
             Trigger trigger;
@@ -103,10 +104,10 @@ namespace DorbeVex.Integration.Scheduler
                     trigger = new MonthlyTrigger(hour, minute, values[6].Split(',').Select(int.Parse).ToArray());
                     break;
                 default:
-                    trigger = new RunOnceTrigger(new DateTime(long.Parse(values[1])).AddHours(hour).AddMinutes(minute));
+                    trigger = new RunOnceTrigger(beginDate.AddHours(hour).AddMinutes(minute));
                     break;
             }
-            trigger.BeginDate = new DateTime(long.Parse(values[1]));
+            trigger.BeginDate = beginDate;
             trigger.DurationMinutes = int.Parse(values[4]);
             trigger.IntervalMinutes = int.Parse(values[5]);
             return trigger;
