@@ -314,9 +314,9 @@ namespace DorbeVex.Client.Library.TaskSheduler
                 // minutes; for example, 90 minutes becomes 1 hour.
                 if (dailyTrigger.IntervalMinutes > 0)
                 {
-                    // An interval shorter than 60 minutes gives 0 hours, and CountShouldOccurred
-                    // would then never finish for that task.
-                    return new TaskTimeHourly(dailyTrigger.IntervalMinutes / 60);
+                    // An interval shorter than 60 minutes is read as 1 hour, because 0 hours would
+                    // keep CountShouldOccurred from ever finishing for that task.
+                    return new TaskTimeHourly(Math.Max(1, dailyTrigger.IntervalMinutes / 60));
                 }
                 var time = dailyTrigger.BeginDate + TimeSpan.FromHours(dailyTrigger.StartHour) +
                            TimeSpan.FromMinutes(dailyTrigger.StartMinute);

@@ -176,6 +176,17 @@ public class TaskServiceTests : IDisposable
         // The hourly trigger begins today at 08:00, so before 02:00 its next run is more than 6
         // hours away and one more run fits into the last day.
         Assert.Equal(DateTime.Now.Hour < 2 ? 5 : 4, TaskService.CountShouldOccurred(1));
+
+        // A task written elsewhere that repeats every 30 minutes is counted once an hour,
+        // instead of never finishing the count.
+        TaskService.DeleteSOSScheduleTask("Hourly");
+        var everyHalfHour = new Scheduler().Tasks.NewTask("Every half hour");
+        everyHalfHour.Creator = Scheduler.LocalTasksCreator;
+        everyHalfHour.Triggers.Add(new DailyTrigger(8, 0, 1) {DurationMinutes = 1440, IntervalMinutes = 30});
+        everyHalfHour.Save();
+        var counting = System.Threading.Tasks.Task.Run(() => TaskService.CountShouldOccurred(1));
+        Assert.True(counting.Wait(TimeSpan.FromSeconds(10)));
+        Assert.InRange(counting.Result, 24, 32);
     }
 
     [Fact]
