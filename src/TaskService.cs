@@ -57,9 +57,7 @@ namespace DorbeVex.Client.Library.TaskSheduler
             string backupFileName,
             bool disabled = false)
         {
-            string parameters = "";
-
-            parameters = GetParametersForLocalBackup(taskName, backupMode, backupFileName);
+            string parameters = GetParametersForLocalBackup(taskName, backupMode, backupFileName);
             // The working directory is the backup file's folder. This throws if backupFileName is
             // null or has no directory part.
             string workingDirectory = new System.IO.FileInfo(backupFileName).Directory.FullName;
@@ -218,8 +216,7 @@ namespace DorbeVex.Client.Library.TaskSheduler
                         // Only the first trigger is read. A task with no triggers throws here, and
                         // that throw is caught below, so the task is skipped instead of ending the
                         // whole count.
-                        var trigger = task.Triggers[0];
-                        taskTime = TaskTimeBase.CreateTaskTime(trigger);
+                        taskTime = TaskTimeBase.CreateTaskTime(task.Triggers[0]);
                     }
                     catch (Exception ex)
                     {
@@ -433,12 +430,11 @@ namespace DorbeVex.Client.Library.TaskSheduler
             // Starts at 08:00 every day and repeats every hourInterval*60 minutes for 1440
             // minutes, which is 24 hours. CreateTaskTime uses IntervalMinutes > 0 to tell this
             // trigger apart from a plain daily one.
-            var trigger = new DailyTrigger(8, 0, 1)
+            return new DailyTrigger(8, 0, 1)
             {
                 DurationMinutes = 1440,
                 IntervalMinutes = hourInterval * 60
             };
-            return trigger;
         }
 
         public override string ToShortString()
@@ -485,16 +481,7 @@ namespace DorbeVex.Client.Library.TaskSheduler
 
         public override Trigger GetTrigger()
         {
-            short hours = (short)_startTime.Hour;
-            short minutes = (short)_startTime.Minute;
-
-            MonthlyTrigger trigger = new MonthlyTrigger
-                                         (
-                                         hours,
-                                         minutes,
-                                         new[] {_dayOfMonth}
-                                         );
-            return trigger;
+            return new MonthlyTrigger((short)_startTime.Hour, (short)_startTime.Minute, new[] {_dayOfMonth});
         }
 
         public override string ToShortString()
@@ -526,8 +513,7 @@ namespace DorbeVex.Client.Library.TaskSheduler
 
         public override Trigger GetTrigger()
         {
-            var trigger = new RunOnceTrigger(_runDateTime);
-            return trigger;
+            return new RunOnceTrigger(_runDateTime);
         }
 
         public override string ToString()
@@ -670,15 +656,13 @@ namespace DorbeVex.Client.Library.TaskSheduler
                 // Only a single day is accepted. A combined flag value, meaning several days,
                 // throws.
                 default:
-                    var ex = new NotSupportedException();
-                    throw ex;
+                    throw new NotSupportedException();
             }
         }
 
         public override Trigger GetTrigger()
         {
-            var trigger = new WeeklyTrigger((short)startTime.Hour, (short)startTime.Minute, weekDays, weeksInterval);
-            return trigger;
+            return new WeeklyTrigger((short)startTime.Hour, (short)startTime.Minute, weekDays, weeksInterval);
         }
 
         public override string ToShortString()
