@@ -606,7 +606,7 @@ namespace DorbeVex.Client.Library.TaskSheduler
         {
             // This text format is used only when the interval is exactly 1. Any other value,
             // including 0, uses the "Every N week" format.
-            return weeksInterval == 1
+            return weeksInterval == everyWeekInterval
                        ? string.Format("Weekly on {0} at {1}", GetDayNames(), startTime)
                        : string.Format("Every {0} week on {1} at {2}", weeksInterval, GetDayNames(), startTime);
         }
